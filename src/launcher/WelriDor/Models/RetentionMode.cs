@@ -1,0 +1,8 @@
+namespace WelriDor.Models;
+
+public enum RetentionMode
+{
+    ByTime,
+    ByDiskSize,
+    ByEntryCount,
+}

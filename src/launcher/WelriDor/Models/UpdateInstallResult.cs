@@ -1,0 +1,10 @@
+namespace WelriDor.Models;
+
+public enum UpdateInstallResult
+{
+    Started,
+    MissingInstaller,
+    HashInvalid,
+    UacCancelled,
+    Failed,
+}

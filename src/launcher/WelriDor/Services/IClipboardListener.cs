@@ -1,0 +1,12 @@
+namespace WelriDor.Services;
+
+public interface IClipboardListener : IDisposable
+{
+    bool IsListening { get; }
+
+    void Start();
+
+    void Stop();
+
+    IDisposable SuppressCapture();
+}

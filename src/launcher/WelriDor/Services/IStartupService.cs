@@ -1,0 +1,6 @@
+namespace WelriDor.Services;
+
+public interface IStartupService
+{
+    void Apply(bool startWithWindows);
+}
