@@ -23,6 +23,7 @@ using WelriDor.Services.Native;
 using WelriDor.ViewModels;
 using WelriDor.Views;
 using WindowId = Microsoft.UI.WindowId;
+using AppDataPaths = WelriDor.Services.AppDataPaths;
 
 namespace WelriDor;
 

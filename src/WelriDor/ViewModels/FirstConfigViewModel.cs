@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml;
 using Windows.System;
 using WelriDor.Models;
 using WelriDor.Services;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 
 namespace WelriDor.ViewModels;
 

@@ -107,7 +107,7 @@ public sealed class ClipboardListener : IClipboardListener, IDisposable
             if (atom == 0)
             {
                 var err = Marshal.GetLastWin32Error();
-                if (err != NativeMethods.ErrorClassAlreadyExists)
+                if (err != NativeMethods.ERROR_CLASS_ALREADY_EXISTS)
                 {
                     throw new Win32Exception(err);
                 }

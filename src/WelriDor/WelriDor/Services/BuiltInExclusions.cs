@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace WelriDor.Services;
 
 /// <summary>
@@ -38,4 +40,16 @@ internal static partial class BuiltInExclusions
         }
         return false;
     }
+
+    /// <summary>Nom de fichier de processus ramené à la forme des listes : sans ".exe",
+    /// en minuscules, lettres a-z et chiffres seulement.</summary>
+    private static string Normalize(string processFileName)
+    {
+        var name = processFileName.Trim();
+        if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name = name[..^4];
+        return NonAlphanumeric().Replace(name.ToLowerInvariant(), string.Empty);
+    }
+
+    [GeneratedRegex("[^a-z0-9]")]
+    private static partial Regex NonAlphanumeric();
 }
