@@ -50,7 +50,7 @@ public sealed class WinVSuppressService : IWinVSuppressService, IDisposable
             ?? throw new InvalidOperationException("WinVSuppressService.Start nécessite le thread UI.");
 
         _procKeepAlive = HookCallback;
-        _wndProcKeepAlive = WndProc;
+        _wndProcKeepAlive ??= WndProc; // la classe fenêtre garde le premier délégué
         EnsureMessageWindow();
         TryStealWinVHotkey(retries: 25, delayMs: 80);
 
@@ -264,6 +264,11 @@ public sealed class WinVSuppressService : IWinVSuppressService, IDisposable
                 {
                     _winDown = false;
                 }
+            }
+
+            if (isDown && k.vkCode == NativeMethods.VK_V && _winDown && !IsWinDownAsync())
+            {
+                _winDown = false; // relâchement de Win manqué (pause, bureau sécurisé)
             }
 
             if (isDown && k.vkCode == NativeMethods.VK_V && (_winDown || IsWinDownAsync()))

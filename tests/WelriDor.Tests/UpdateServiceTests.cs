@@ -5,6 +5,7 @@ using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using WelriDor.Models;
 using WelriDor.Services;
+using WelriDor.Services.Security;
 using Xunit;
 
 namespace WelriDor.Tests;
@@ -80,7 +81,7 @@ public sealed class UpdateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task AMissingOrAlteredInstallerIsNotStarted()
+    public async Task AMissingAlteredOrUnsignedInstallerIsNotStarted()
     {
         var exitRequested = false;
         _service.CleanExitRequested = () => exitRequested = true;
@@ -91,6 +92,8 @@ public sealed class UpdateServiceTests : IDisposable
             await _service.InstallAndRestartAsync(Path.Combine(AppDataPaths.Root, "absent.exe")));
         Assert.Equal(UpdateInstallResult.HashInvalid,
             await _service.InstallAndRestartAsync(altered, new string('0', 64)));
+        Assert.False(AuthenticodeVerifier.RequireSignedForUpdate(altered, null));
+        Assert.Equal(UpdateInstallResult.Failed, await _service.InstallAndRestartAsync(altered));
         Assert.False(exitRequested);
     }
 

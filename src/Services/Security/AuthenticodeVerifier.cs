@@ -35,7 +35,7 @@ public static class AuthenticodeVerifier
             }
 
             detail = $"WinVerifyTrust=0x{result:X8} subject={cert2.GetNameInfo(X509NameType.SimpleName, false)}";
-            return true;
+            return false;
         }
         catch (Exception ex)
         {
@@ -45,8 +45,7 @@ public static class AuthenticodeVerifier
     }
 
     /// <summary>
-    /// Le certificat prod n'étant pas encore généralisé, un échec est journalisé
-    /// sans bloquer l'installation.
+    /// Un échec est journalisé et bloque l'installation.
     /// </summary>
     public static bool RequireSigned(string filePath, ILogger? logger, string context)
     {
@@ -57,8 +56,8 @@ public static class AuthenticodeVerifier
             return true;
         }
 
-        logger?.LogError("{Context} : Authenticode KO ({Detail}) — installation autorisée tant que le certificat prod n'est pas généralisé", context, detail);
-        return true;
+        logger?.LogError("{Context} : Authenticode KO ({Detail}) — installation refusée", context, detail);
+        return false;
     }
 
     /// <summary>Vérification Authenticode de l'installeur de mise à jour.</summary>

@@ -88,7 +88,10 @@ public sealed class SingleInstanceGuard : IDisposable
         _cts.Cancel();
         try
         {
-            _event.Set();// libère l'attente éventuelle
+            if (IsPrimary)
+            {
+                _event.Set();// libère l'attente éventuelle
+            }
         }
         catch (Exception ex)
         {

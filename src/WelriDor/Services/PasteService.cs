@@ -73,13 +73,17 @@ public sealed class PasteService : IPasteService
         var target = TargetHwnd;
         await CopyToClipboardAsync(entry).ConfigureAwait(true);
 
-        if (target == nint.Zero || target == NativeMethods.GetForegroundWindow())
+        if (target == nint.Zero)
         {
             _logger.LogInformation("Collage : pas de fenêtre cible — contenu seulement dans le clipboard");
             return;
         }
 
-        ForceForeground(target);
+        if (target != NativeMethods.GetForegroundWindow())
+        {
+            ForceForeground(target);
+        }
+
         await Task.Delay(40).ConfigureAwait(true);
         SendCtrlV();
         _logger.LogInformation("Collage Ctrl+V envoyé");

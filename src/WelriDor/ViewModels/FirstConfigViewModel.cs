@@ -230,6 +230,14 @@ public partial class FirstConfigViewModel : ObservableObject
         }
 
         _logger.LogInformation("Activation demandée (config initiale)");
+        if (!_gesture.IsWinV && !_hotkeys.IsRegistered && !_hotkeys.TryRegister(_gesture, out var error))
+        {
+            IsHotkeyTested = false;
+            Step = 1;
+            SetStatus(error ?? "Échec enregistrement du raccourci.", true);
+            return;
+        }
+
         ApplyDraftToSettings(setupCompleted: true);
         try
         {
@@ -241,9 +249,6 @@ public partial class FirstConfigViewModel : ObservableObject
             SetStatus("Impossible d'enregistrer les réglages.", true);
             return;
         }
-
-        if (!_gesture.IsWinV && !_hotkeys.IsRegistered)
-            _hotkeys.TryRegister(_gesture, out _);
 
         _winV.Resume();
 

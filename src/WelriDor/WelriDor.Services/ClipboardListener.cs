@@ -52,7 +52,7 @@ public sealed class ClipboardListener : IClipboardListener, IDisposable
 
         _dispatcher = DispatcherQueue.GetForCurrentThread()
             ?? throw new InvalidOperationException("ClipboardListener.Start nécessite le thread UI.");
-        _wndProcKeepAlive = WndProc;
+        _wndProcKeepAlive ??= WndProc; // la classe fenêtre garde le premier délégué
         EnsureMessageWindow();
         if (!NativeMethods.AddClipboardFormatListener(_hwnd))
         {
@@ -198,18 +198,19 @@ public sealed class ClipboardListener : IClipboardListener, IDisposable
     {
         using var stream = await bitmapRef.OpenReadAsync();
         var decoder = await BitmapDecoder.CreateAsync(stream);
-        var bitmap = await decoder.GetSoftwareBitmapAsync();
+        using var bitmap = await decoder.GetSoftwareBitmapAsync();
 
-        var output = new InMemoryRandomAccessStream();
+        using var output = new InMemoryRandomAccessStream();
         var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, output);
-        encoder.SetSoftwareBitmap(SoftwareBitmap.Convert(
-            bitmap, BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied));
+        using var converted = SoftwareBitmap.Convert(
+            bitmap, BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
+        encoder.SetSoftwareBitmap(converted);
         await encoder.FlushAsync();
 
         output.Seek(0);
         var size = (uint)output.Size;
         if (size == 0) return null;
-        var reader = new DataReader(output.GetInputStreamAt(0));
+        using var reader = new DataReader(output.GetInputStreamAt(0));
         await reader.LoadAsync(size);
         var bytes = new byte[size];
         reader.ReadBytes(bytes);

@@ -157,6 +157,7 @@ public partial class MainViewModel : ObservableObject
             Key = key
         };
 
+        var previous = _settings.Current.Hotkey;
         IsCapturingHotkey = false;
         HotkeyDisplay = gesture.ToDisplayString();
         _settings.Current.Hotkey = HotkeyDisplay;
@@ -171,6 +172,14 @@ public partial class MainViewModel : ObservableObject
         {
             StatusText = hotkeyError ?? "Impossible d'enregistrer ce raccourci.";
             _logger.LogWarning("Raccourci réglages refusé : {Gesture}", HotkeyDisplay);
+            _settings.Current.Hotkey = previous;
+            HotkeyDisplay = string.IsNullOrWhiteSpace(previous) ? "Aucun" : previous;
+            if (HotkeyGesture.TryParse(previous, out var kept) && kept is { IsWinV: false })
+            {
+                _hotkeys.TryRegister(kept, out _); // TryRegister a retiré l'ancien raccourci
+            }
+
+            return;
         }
         else
         {
