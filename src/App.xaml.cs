@@ -58,7 +58,7 @@ public partial class App : Application
             TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
             AppDomain.CurrentDomain.ProcessExit += (_, _) => EndSession("ProcessExit");
 
-            // B2 — instance unique : la seconde ne crée jamais l'overlay
+            // Instance unique : la seconde ne crée jamais l'overlay
             _instance = Services.GetRequiredService<SingleInstanceGuard>();
             if (!_instance.IsPrimary)
             {
@@ -81,7 +81,7 @@ public partial class App : Application
                     AppDataPaths.MovedItems);
             }
 
-            // A7 — Win+V to Altador : disable Windows history + release Win+V from Explorer.exe
+            // Win+V à WelriDor : désactive l'historique Windows et libère Win+V d'Explorer.exe
             var winHist = Services.GetRequiredService<IWindowsClipboardHistoryService>();
             winHist.TryDisableWindowsClipboardHistory(out var histMsg);
             _log.LogInformation("Disable Win clipboard: {Msg}", histMsg);
@@ -90,7 +90,7 @@ public partial class App : Application
 
             ISettingsService settings = Services.GetRequiredService<ISettingsService>();
 
-            // B5 — premier lancement : configuration guidée, pas directement l'app configurée
+            // Premier lancement : configuration guidée, pas directement l'app configurée
             if (!settings.Current.IsSetupCompleted)
             {
                 ShowFirstConfig();
@@ -428,7 +428,7 @@ public partial class App : Application
 
     private static ServiceProvider ConfigureServices()
     {
-        // A4 — dossier de données (migration ponctuelle) + logs rotatifs quotidiens, 14 fichiers conservés.
+        // Dossier de données (migration ponctuelle) + logs rotatifs quotidiens, 14 fichiers conservés.
         AppDataPaths.EnsureMigrated();
         var logDir = Path.Combine(AppDataPaths.Root, "logs");
         Directory.CreateDirectory(logDir);

@@ -8,7 +8,7 @@ using WelriDor.Services.Native;
 namespace WelriDor.Services;
 
 /// <summary>
-/// Intercepte Win+V et le signale via <see cref="WinVPressed"/> (OVER-590).
+/// Intercepte Win+V et le signale via <see cref="WinVPressed"/>.
 ///
 /// Stratégie :
 ///  1. Fenêtre message dédiée + RegisterHotKey(MOD_WIN, VK_V) ; on retente au démarrage et

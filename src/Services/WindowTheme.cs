@@ -7,7 +7,7 @@ using Microsoft.UI.Xaml;
 namespace WelriDor.Services;
 
 /// <summary>
-/// Couleur barre de titre alignée sur le thème applicatif (I13), miroir dark mode Windows.
+/// Couleur barre de titre alignée sur le thème applicatif, miroir dark mode Windows.
 /// </summary>
 public static class WindowTheme
 {

@@ -11,8 +11,7 @@ namespace WelriDor.Views;
 
 /// <summary>
 /// Fenêtre de configuration initiale (wizard en deux étapes) : capture de la combinaison
-/// d'activation, puis choix de la politique de rétention — scénario quickstart §6/§8,
-/// US1/US2.
+/// d'activation, puis choix de la politique de rétention.
 /// </summary>
 public sealed partial class FirstConfigWindow : Window
 {
