@@ -5,7 +5,7 @@ public sealed class AppSettings
     public bool IsSetupCompleted { get; set; }
 
     /// <summary>
-    /// null khi người dùng chọn tắt hotkey toàn cục.
+    /// null quand l'utilisateur n'a choisi aucun raccourci global.
     /// </summary>
     public string? Hotkey { get; set; }
 

@@ -4,7 +4,7 @@ namespace WelriDor.Services;
 
 /// <summary>
 /// Source unique des chemins de données utilisateur. <see cref="Root"/> regroupe
-/// réglages, historique et logs dans <c>%LOCALAPPDATA%\XtremSuite\WelriDor</c>.
+/// réglages, historique et logs dans <c>%LOCALAPPDATA%\AltadorSuite\WelriDor</c>.
 /// </summary>
 public static class AppDataPaths
 {
@@ -21,7 +21,7 @@ public static class AppDataPaths
     public static int MovedItems { get; private set; }
 
     /// <summary>
-    /// Déplace une fois les données de l’ancien emplacement (<c>%LOCALAPPDATA%\XtremClipboard</c>)
+    /// Déplace une fois les données de l’ancien emplacement (<c>%LOCALAPPDATA%\WelriDor</c>)
     /// vers <see cref="Root"/>. Idempotent : ne déplace jamais par-dessus la nouvelle arborescence.
     /// </summary>
     public static void EnsureMigrated()
@@ -87,7 +87,7 @@ public static class AppDataPaths
         "AltadorSuite",
         "WelriDor");
 
-    /// <summary>Ancien emplacement (<c>%LOCALAPPDATA%\XtremClipboard</c>) utilisé avant la migration.</summary>
+    /// <summary>Ancien emplacement (<c>%LOCALAPPDATA%\WelriDor</c>) utilisé avant la migration.</summary>
     public static string LegacyRoot { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "WelriDor");

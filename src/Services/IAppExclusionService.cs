@@ -6,13 +6,13 @@ public interface IAppExclusionService
 {
     bool IsClipboardOwnerExcluded();
 
-    /// <summary>Chuẩn hóa tên tiến trình (bỏ đuôi .exe, lowercase).</summary>
+    /// <summary>Nom de processus ramené à un nom de fichier (« .exe » ajouté s'il manque) ; null s'il est invalide.</summary>
     string NormalizeProcessName(string raw);
 
-    /// <summary>Tiến trình là chính Altador+ (Explorer, launcher, …).</summary>
+    /// <summary>Le processus est WelriDor lui-même.</summary>
     bool IsSelfProcess(string processName);
 
-    /// <summary>Nhóm tích hợp — không phụ thuộc settings, không cho xóa trong UI.</summary>
+    /// <summary>Liste intégrée : indépendante des réglages, exclusion impossible à retirer dans l'UI.</summary>
     bool IsBuiltInPasswordManager(string processName);
 
     IReadOnlyList<VisibleWindowApp> ListVisibleApps();

@@ -5,7 +5,7 @@ namespace WelriDor.Services;
 public interface IPasteService
 {
     /// <summary>
-    /// HWND ứng dụng dán (để SendInput Ctrl+V vào đúng cửa sổ).
+    /// HWND de l'application où coller (pour envoyer Ctrl+V par SendInput à la bonne fenêtre).
     /// </summary>
     nint TargetHwnd { get; set; }
 

@@ -4,7 +4,7 @@ namespace WelriDor.Services;
 
 public interface IUpdateService
 {
-    /// <summary>Thoát sạch app (launcher + watchdog) trước khi chạy installer.</summary>
+    /// <summary>Sortie propre de l'app avant le lancement de l'installeur.</summary>
     Action? CleanExitRequested { get; set; }
 
     Task<UpdateCheckResult?> CheckForUpdateAsync(CancellationToken cancellationToken = default);

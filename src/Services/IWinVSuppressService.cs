@@ -4,16 +4,16 @@ public interface IWinVSuppressService : IDisposable
 {
     bool IsActive { get; }
 
-    /// <summary>Sự kiện Altador+ ghi đè win+V khỏi Explorer thành công; app mở panel.</summary>
+    /// <summary>Win+V intercepté à la place d'Explorer ; l'app ouvre l'overlay.</summary>
     event EventHandler? WinVPressed;
 
     void Start();
 
     void Stop();
 
-    /// <summary>Tạm gỡ WinVManager để panel Explorer mở tự nhiên (giải phóng tài nguyên khóa).</summary>
+    /// <summary>Suspend l'interception de Win+V (capture d'un raccourci).</summary>
     void Pause();
 
-    /// <summary>Nạp lại WinVManager, bắt đầu lắng nghe lại sau panel Explorer.</summary>
+    /// <summary>Reprend l'interception de Win+V et réenregistre le raccourci si besoin.</summary>
     void Resume();
 }

@@ -3,7 +3,7 @@ namespace WelriDor.Services;
 public interface IWindowsClipboardHistoryService
 {
     /// <summary>
-    /// Ghi EnableClipboardHistory=0 (HKCU + policy HKLM khi Admin).
+    /// Écrit EnableClipboardHistory=0 (HKCU, et la stratégie HKLM si admin).
     /// </summary>
     bool TryDisableWindowsClipboardHistory(out string message);
 
