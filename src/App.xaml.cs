@@ -307,9 +307,9 @@ public partial class App : Application
     {
         try
         {
-            SizeInt32 sizeInt32 = window.AppWindow.Size;
-            window.AppWindow.Resize(new SizeInt32(sizeInt32.Width + 1, sizeInt32.Height));
-            window.AppWindow.Resize(sizeInt32);
+            SizeInt32 size = window.AppWindow.Size;
+            window.AppWindow.Resize(new SizeInt32(size.Width + 1, size.Height));
+            window.AppWindow.Resize(size);
             _log.LogDebug("Repaint forcé sur ré-affichage (anti-écran noir)");
         }
         catch (Exception ex)

@@ -212,10 +212,10 @@ public sealed class HotkeyService : IHotkeyService
                 {
                     if (NativeMethods.RegisterClass(ref wc) == 0)
                     {
-                        int reg = Marshal.GetLastWin32Error();
-                        if (reg != NativeMethods.ERROR_CLASS_ALREADY_EXISTS)
+                        int err = Marshal.GetLastWin32Error();
+                        if (err != NativeMethods.ERROR_CLASS_ALREADY_EXISTS)
                         {
-                            throw new Win32Exception(reg);
+                            throw new Win32Exception(err);
                         }
                     }
 

@@ -93,19 +93,19 @@ public sealed class PasteService : IPasteService
     {
         var fg = NativeMethods.GetForegroundWindow();
         uint fgThread = NativeMethods.GetWindowThreadProcessId(fg, out _);
-        uint targetThread = NativeMethods.GetCurrentThreadId();
+        uint currentThread = NativeMethods.GetCurrentThreadId();
 
-        if (fgThread != targetThread)
+        if (fgThread != currentThread)
         {
-            NativeMethods.AttachThreadInput(targetThread, fgThread, true);
+            NativeMethods.AttachThreadInput(currentThread, fgThread, true);
         }
 
         NativeMethods.ShowWindow(hwnd, NativeMethods.SW_RESTORE);
         NativeMethods.SetForegroundWindow(hwnd);
 
-        if (fgThread != targetThread)
+        if (fgThread != currentThread)
         {
-            NativeMethods.AttachThreadInput(targetThread, fgThread, false);
+            NativeMethods.AttachThreadInput(currentThread, fgThread, false);
         }
     }
 

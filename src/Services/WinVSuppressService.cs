@@ -266,12 +266,12 @@ public sealed class WinVSuppressService : IWinVSuppressService, IDisposable
                 }
             }
 
-            if (isDown && k.vkCode == NativeMethods.VK_V && _winDown && !IsWinDownAsync())
+            if (isDown && k.vkCode == NativeMethods.VK_V && _winDown && !IsWinKeyDown())
             {
                 _winDown = false; // relâchement de Win manqué (pause, bureau sécurisé)
             }
 
-            if (isDown && k.vkCode == NativeMethods.VK_V && (_winDown || IsWinDownAsync()))
+            if (isDown && k.vkCode == NativeMethods.VK_V && (_winDown || IsWinKeyDown()))
             {
                 _logger.LogInformation("Win+V via hook LL (avalé)");
                 RaiseWinV();
@@ -306,7 +306,7 @@ public sealed class WinVSuppressService : IWinVSuppressService, IDisposable
         }
     }
 
-    private static bool IsWinDownAsync() =>
+    private static bool IsWinKeyDown() =>
         (NativeMethods.GetAsyncKeyState(NativeMethods.VK_LWIN) & KeyDownMask) != 0
         || (NativeMethods.GetAsyncKeyState(NativeMethods.VK_RWIN) & KeyDownMask) != 0;
 }
