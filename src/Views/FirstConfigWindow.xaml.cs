@@ -79,7 +79,7 @@ public sealed partial class FirstConfigWindow : Window
     /// </summary>
     private void FitToWorkArea()
     {
-        IntPtr monitor = NativeMethods.MonitorFromWindow(WindowNative.GetWindowHandle(this), 2);
+        IntPtr monitor = NativeMethods.MonitorFromWindow(WindowNative.GetWindowHandle(this), NativeMethods.MonitorDefaultToNearest);
         double scale = 1.0;
         if (monitor != IntPtr.Zero
             && NativeMethods.GetDpiForMonitor(monitor, 0, out uint dpi, out _) == 0
@@ -167,10 +167,10 @@ public sealed partial class FirstConfigWindow : Window
     {
         // Repli si le clavier n'est pas couvert par le hook (prise de contrôle à
         // distance, tests). En environnement réel le hook capte avant la fenêtre.
-        bool ctrl = IsDown(0x11) || IsDown(0xA2) || IsDown(0xA3);
-        bool alt = IsDown(0x12) || IsDown(0xA4) || IsDown(0xA5);
-        bool shift = IsDown(0x10) || IsDown(0xA0) || IsDown(0xA1);
-        bool win = IsDown(0x5B) || IsDown(0x5C);
+        bool ctrl = IsDown(NativeMethods.VK_CONTROL) || IsDown(NativeMethods.VK_LCONTROL) || IsDown(NativeMethods.VK_RCONTROL);
+        bool alt = IsDown(NativeMethods.VK_MENU) || IsDown(NativeMethods.VK_LMENU) || IsDown(NativeMethods.VK_RMENU);
+        bool shift = IsDown(NativeMethods.VK_SHIFT) || IsDown(NativeMethods.VK_LSHIFT) || IsDown(NativeMethods.VK_RSHIFT);
+        bool win = IsDown(NativeMethods.VK_LWIN) || IsDown(NativeMethods.VK_RWIN);
 
         if (ViewModel.TryCaptureKey(ctrl, alt, shift, win, e.Key))
         {
