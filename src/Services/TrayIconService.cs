@@ -12,24 +12,24 @@ namespace WelriDor.Services;
 /// </summary>
 public sealed class TrayIconService : ITrayIconService, IDisposable
 {
-    private const uint TrayId = 1u;
+    private const uint TrayId = 1;
 
-    private const uint NimAdd = 0u;
-    private const uint NimDelete = 2u;
-    private const uint NifMessage = 1u;
-    private const uint NifIcon = 2u;
-    private const uint NifTip = 4u;
-    private const uint TrayCallback = 32770u;
-    private const uint WmLButtonUp = 514u;
-    private const uint WmLButtonDblClk = 515u;
-    private const uint WmRButtonUp = 517u;
+    private const uint NimAdd = 0;
+    private const uint NimDelete = 2;
+    private const uint NifMessage = 1;
+    private const uint NifIcon = 2;
+    private const uint NifTip = 4;
+    private const uint TrayCallback = 0x8002;
+    private const uint WmLButtonUp = 0x0202;
+    private const uint WmLButtonDblClk = 0x0203;
+    private const uint WmRButtonUp = 0x0205;
     private const int SmCxSmIcon = 49;
-    private const uint ImageIcon = 1u;
-    private const uint LrLoadFromFile = 16u;
+    private const uint ImageIcon = 1;
+    private const uint LrLoadFromFile = 0x0010;
     private const int IdiApplication = 32512;
-    private const uint MfString = 0u;
-    private const uint MfSeparator = 2048u;
-    private const uint TpmReturnCmd = 256u;
+    private const uint MfString = 0;
+    private const uint MfSeparator = 0x0800;
+    private const uint TpmReturnCmd = 0x0100;
     private const int MenuHistory = 1;
     private const int MenuSettings = 2;
     private const int MenuExit = 3;
@@ -225,7 +225,7 @@ public sealed class TrayIconService : ITrayIconService, IDisposable
         // les autres messages suivent le traitement par défaut.
         if (msg == TrayCallback)
         {
-            var ev = (uint)(long)lParam & 0xFFFF;
+            var ev = (uint)lParam & 0xFFFF;
             if (ev is WmLButtonUp or WmLButtonDblClk)
             {
                 OpenHistoryRequested?.Invoke(this, EventArgs.Empty);
