@@ -139,7 +139,7 @@ public sealed class HotkeyGesture : IEquatable<HotkeyGesture>
 
             if (ch >= '0' && ch <= '9')
             {
-                key = (VirtualKey)('0' + (ch - '0'));
+                key = (VirtualKey)ch;
                 return true;
             }
         }

@@ -23,7 +23,7 @@ public sealed class ClipboardHistoryStore : IClipboardHistoryStore
     };
 
     private readonly ISettingsService _settings;
-    private readonly Microsoft.Extensions.Logging.ILogger<ClipboardHistoryStore> _logger;
+    private readonly ILogger<ClipboardHistoryStore> _logger;
     private readonly object _gate = new();
     private readonly string _historyDir;
     private readonly string _payloadsDir;
@@ -31,7 +31,7 @@ public sealed class ClipboardHistoryStore : IClipboardHistoryStore
     private HistoryIndex _index = new();
 
     public ClipboardHistoryStore(ISettingsService settings,
-        Microsoft.Extensions.Logging.ILogger<ClipboardHistoryStore> logger)
+        ILogger<ClipboardHistoryStore> logger)
     {
         _settings = settings;
         _logger = logger;
@@ -87,7 +87,6 @@ public sealed class ClipboardHistoryStore : IClipboardHistoryStore
         var hash = HashBytes(bytes);
 
         ClipboardEntry? added = null;
-        var changed = false;
         lock (_gate)
         {
             if (IsConsecutiveDuplicate(hash))
@@ -118,12 +117,10 @@ public sealed class ClipboardHistoryStore : IClipboardHistoryStore
             PersistIndexUnlocked();
             _logger.LogInformation("Entrée texte ajoutée ({Bytes} o, total={Count})", entry.ByteSize, _index.Entries.Count);
 
-            changed = true;
             added = entry;
         }
 
-        if (changed)
-            HistoryChanged?.Invoke(this, EventArgs.Empty);
+        HistoryChanged?.Invoke(this, EventArgs.Empty);
         return added;
     }
 

@@ -34,8 +34,8 @@ public static class WindowTheme
 
         var dark = root.ActualTheme switch
         {
-            Microsoft.UI.Xaml.ElementTheme.Dark => true,
-            Microsoft.UI.Xaml.ElementTheme.Light => false,
+            ElementTheme.Dark => true,
+            ElementTheme.Light => false,
             _ => !SystemUsesLightTheme(),
         };
 

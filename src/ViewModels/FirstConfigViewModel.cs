@@ -243,7 +243,7 @@ public partial class FirstConfigViewModel : ObservableObject
         {
             await _settings.SaveAsync().ConfigureAwait(true);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _logger.LogError(ex, "Échec sauvegarde settings à l'activation");
             SetStatus("Impossible d'enregistrer les réglages.", true);
@@ -277,23 +277,19 @@ public partial class FirstConfigViewModel : ObservableObject
         _settings.Current.IsSetupCompleted = setupCompleted;
         if (_gesture is not null)
             _settings.Current.Hotkey = _gesture.ToDisplayString();
-        _settings.Current.RetentionMode = (RetentionMode)System.Math.Clamp(RetentionModeIndex, 0, 2);
-        _settings.Current.RetentionDays = System.Math.Max(1, (int)RetentionDays);
-        _settings.Current.RetentionMaxMegabytes = System.Math.Max(1, (int)RetentionMaxMegabytes);
-        _settings.Current.RetentionMaxEntries = System.Math.Max(1, (int)RetentionMaxEntries);
+        _settings.Current.RetentionMode = (RetentionMode)Math.Clamp(RetentionModeIndex, 0, 2);
+        _settings.Current.RetentionDays = Math.Max(1, (int)RetentionDays);
+        _settings.Current.RetentionMaxMegabytes = Math.Max(1, (int)RetentionMaxMegabytes);
+        _settings.Current.RetentionMaxEntries = Math.Max(1, (int)RetentionMaxEntries);
     }
 
     private void OnHotkeyPressed(object? sender, EventArgs e)
     {
-        _ = sender;
-        _ = e;
         CompleteHotkeyTest();
     }
 
     private void OnWinVPressed(object? sender, EventArgs e)
     {
-        _ = sender;
-        _ = e;
         if (_gesture?.IsWinV == true)
             CompleteHotkeyTest();
     }

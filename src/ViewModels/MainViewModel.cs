@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml;
 using WelriDor.Models;
 using WelriDor.Services;
+using Windows.System;
 
 namespace WelriDor.ViewModels;
 
@@ -120,24 +121,24 @@ public partial class MainViewModel : ObservableObject
         StatusText = "Modification du raccourci annulée.";
     }
 
-    public void ApplyCapturedHotkey(bool ctrl, bool alt, bool shift, bool win, Windows.System.VirtualKey key)
+    public void ApplyCapturedHotkey(bool ctrl, bool alt, bool shift, bool win, VirtualKey key)
     {
         if (!IsCapturingHotkey)
         {
             return;
         }
 
-        if (key is Windows.System.VirtualKey.Control
-            or Windows.System.VirtualKey.Shift
-            or Windows.System.VirtualKey.LeftWindows
-            or Windows.System.VirtualKey.RightWindows
-            or Windows.System.VirtualKey.Menu
-            or Windows.System.VirtualKey.LeftControl
-            or Windows.System.VirtualKey.RightControl
-            or Windows.System.VirtualKey.LeftShift
-            or Windows.System.VirtualKey.RightShift
-            or Windows.System.VirtualKey.LeftMenu
-            or Windows.System.VirtualKey.RightMenu)
+        if (key is VirtualKey.Control
+            or VirtualKey.Shift
+            or VirtualKey.LeftWindows
+            or VirtualKey.RightWindows
+            or VirtualKey.Menu
+            or VirtualKey.LeftControl
+            or VirtualKey.RightControl
+            or VirtualKey.LeftShift
+            or VirtualKey.RightShift
+            or VirtualKey.LeftMenu
+            or VirtualKey.RightMenu)
         {
             return;
         }
