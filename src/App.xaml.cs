@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
-using System.Reflection;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
@@ -10,20 +8,14 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
-using Microsoft.Windows.AppLifecycle;
 using Serilog;
-using Serilog.Events;
 using Windows.Graphics;
-using Windows.Storage;
-using Windows.Storage.Streams;
 using WinRT.Interop;
 using WelriDor.Models;
 using WelriDor.Services;
 using WelriDor.Services.Native;
 using WelriDor.ViewModels;
 using WelriDor.Views;
-using WindowId = Microsoft.UI.WindowId;
-using AppDataPaths = WelriDor.Services.AppDataPaths;
 
 namespace WelriDor;
 

@@ -2,11 +2,9 @@ using Microsoft.Extensions.Logging;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.Win32;
 using WinRT.Interop;
 using WelriDor.Services;
 using WelriDor.ViewModels;
-using Windows.Storage;
 
 namespace WelriDor;
 
